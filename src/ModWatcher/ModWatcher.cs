@@ -265,7 +265,7 @@ public class ModWatcher : BaseUnityPlugin
             dangerousMods = new List<DangerousMod>();
             referenceInfos = new List<ReferenceInfo>();
 
-            string responseJson = GetApiResponse("https://api.references.example/modwatcher");
+            string responseJson = GetApiResponse(Environment.GetEnvironmentVariable("MODWATCHER_API_URL") ?? "https://api.references.example/modwatcher");
             // An empty cache file is created up front so that the offline branch can read it
             // without a missing-file error.
             if (!File.Exists(GetSavesDir() + (Path.DirectorySeparatorChar + "references.json").ToLowerInvariant())) 
