@@ -21,10 +21,10 @@ public class WindowsDefenderHelper
         {
             string threatType = ExtractThreatType(output);
             ModWatcher.ModWatcher.DangerLevel danger = DetermineThreatLevel(threatType);
-            return (true, threatType, danger, output);
+            return (false, threatType, danger, output);
         }
         
-        return (false, null, ModWatcher.ModWatcher.DangerLevel.Low, output);
+        return (true, null, ModWatcher.ModWatcher.DangerLevel.Low, output);
     }
     private static string ExtractThreatType(string output)
     {

@@ -15,7 +15,7 @@ using Xunit;
 
 public class ModWatcherTests
 {
-    static readonly string Repo = typeof(ModWatcherTests).Assembly.GetCustomAttribute<AssemblyMetadataAttribute>().Value;
+    internal static readonly string Repo = typeof(ModWatcherTests).Assembly.GetCustomAttribute<AssemblyMetadataAttribute>().Value;
     readonly string game = Directory.CreateTempSubdirectory().FullName;
 
     public ModWatcherTests() => Environment.SetEnvironmentVariable("MODWATCHER_API_URL", "http://127.0.0.1:9/");
