@@ -45,7 +45,7 @@ public class ModWatcherTests
     /// <summary>Starts the plug-in as the game does, beside its own mod/ folder, and opens the mod menu.</summary>
     MenuModList Start(params ModManager.Mod[] mods)
     {
-        new GameSession(new RainWorldGame());
+        new GameSession(new RainWorldGame()); // clears the flags of earlier tests' plug-ins, which stay hooked
         Custom.rootFolder = game;
         ModManager.InstalledMods = mods.Append(new ModManager.Mod { id = "peldetec.ModWatcher", path = Path.Combine(Repo, "mod") }).ToList();
         new ModWatcher.ModWatcher().SendMessage("OnEnable");
