@@ -24,7 +24,9 @@ public class WindowsDefenderHelper
             return (false, threatType, danger, output);
         }
         
-        return (true, null, ModWatcher.ModWatcher.DangerLevel.Low, output);
+        // A scanner that could not start, or that ended with an error, reports no threat but is not clean.
+        bool failed = output.StartsWith("Exception: ") || output.StartsWith("Error: ");
+        return (!failed, null, ModWatcher.ModWatcher.DangerLevel.Low, output);
     }
     private static string ExtractThreatType(string output)
     {
@@ -81,10 +83,11 @@ public class WindowsDefenderHelper
             {
                 process.StartInfo = psi;
                 process.Start();
-                process.WaitForExit();
-                
+                // Both pipes are read before the wait, so a scanner that writes much can't block on a full pipe.
+                var errorReader = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorReader.Result;
+                process.WaitForExit();
                 
                 // A nonzero exit code returns the combined error and output text instead of the
                 // plain output.
@@ -94,7 +97,7 @@ public class WindowsDefenderHelper
         catch (Exception ex)
         {
             // This method never throws. Any failure to start or run the scanner comes back as
-            // text, which the caller then treats as not detected.
+            // text, which the caller then reports as not clean.
             return $"Exception: {ex.Message}";
         }
     }

@@ -23,12 +23,23 @@ public class WindowsDefenderHelperTests : IDisposable
         Assert.Equal((clean, threat, danger), (result.IsClean, result.ThreatType, result.Danger));
     }
 
-    [Fact]
-    public void WithoutTheScannerTheOutputHoldsTheExceptionAndNoThreat()
+    [Theory]
+    [InlineData(true, "Exception: ")]
+    [InlineData(false, "Error: ")]
+    public void AScanThatFailsIsNotClean(bool withoutScanner, string output)
     {
-        File.Delete(Scanner);
+        File.Delete(withoutScanner ? Scanner : file);
         var result = WindowsDefenderHelper.ScanFileOrDirectory(file);
-        Assert.StartsWith("Exception: ", result.Output);
-        Assert.Null(result.ThreatType);
+        Assert.StartsWith(output, result.Output);
+        Assert.Equal((false, null), (result.IsClean, result.ThreatType));
+    }
+
+    [Fact]
+    public void OutputLargerThanAPipeHoldsIsReadWithoutHanging()
+    {
+        File.WriteAllText(Scanner, "#!/usr/bin/env bash\nhead -c 1000000 /dev/zero | tr '\\0' .\necho\necho 'Threat detected: Trojan:Win32/Verbose'\nexit 2\n");
+        var scan = Task.Run(() => WindowsDefenderHelper.ScanFileOrDirectory(file));
+        Assert.True(scan.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal("Trojan:Win32/Verbose", scan.Result.ThreatType);
     }
 }

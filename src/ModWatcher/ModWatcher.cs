@@ -409,7 +409,7 @@ public class ModWatcher : BaseUnityPlugin
 
             try
             {
-                string response = client.GetStringAsync(url).Result;
+                string response = client.GetStringAsync(url).GetAwaiter().GetResult();
                 return response;
             }
             catch (TaskCanceledException)
