@@ -71,9 +71,7 @@ public class ModWatcher : BaseUnityPlugin
 
     private string GetSavesDir()
     {
-        string customPath = Custom.RootFolderDirectory();
-        // Only the appended folder name is lowercased; the root folder path keeps its case.
-        string dir = customPath + (Path.DirectorySeparatorChar + "modwatcher").ToLowerInvariant();
+        string dir = Custom.RootFolderDirectory() + Path.DirectorySeparatorChar + "modwatcher";
         if (!Directory.Exists(dir))
         {
             Directory.CreateDirectory(dir);
@@ -106,10 +104,9 @@ public class ModWatcher : BaseUnityPlugin
         
         foreach (string pluginDir in pluginDirs)
         {
-            if (System.IO.Directory.Exists(pluginDir))
+            if (Directory.Exists(pluginDir))
             {
-                string[] files = System.IO.Directory.GetFiles(pluginDir, "*.dll");
-                dlls.AddRange(files);
+                dlls.AddRange(Directory.GetFiles(pluginDir, "*.dll"));
             }
         }
         // Returns null rather than an empty array when no DLL is found; the caller tests for null.
@@ -137,35 +134,30 @@ public class ModWatcher : BaseUnityPlugin
         if (_previewMod.previewMod.workshopMod)
         {
             sb.AppendLine("Turn off or unsubscribe from this mod if you are not sure that it uses these assemblies for good purposes.");
-            string mes = sb.ToString();
             // Button labels and actions are matched by index, so both arrays must keep the same
             // order.
-            ConfigConnector.CreateDialogBoxMultibutton(mes, new []{"Disable", "Workshop", "OK"}, new []{disableMod, openWorkshop, ignore} );
+            ConfigConnector.CreateDialogBoxMultibutton(sb.ToString(), new []{"Disable", "Workshop", "OK"}, new []{disableMod, openWorkshop, ignore} );
         }
         else
         {
             sb.AppendLine("Turn off or delete this mod if you are not sure that it uses these assemblies for good purposes.");
-            string mes = sb.ToString();
-            ConfigConnector.CreateDialogBoxMultibutton(mes, new []{"Disable", "OK"}, new []{disableMod, ignore} );
+            ConfigConnector.CreateDialogBoxMultibutton(sb.ToString(), new []{"Disable", "OK"}, new []{disableMod, ignore} );
         }
     }
     /// <summary>
     /// These actions read the static preview state, which holds the mod that was last previewed.
     /// </summary>
-    System.Action disableMod = () =>
+    Action disableMod = () =>
     {
         MenuModList.ModButton mb = ConfigContainer.menuTab.modList.GetModButton(_previewMod.previewMod.id);
         _MenuModList._ToggleMod_SubDisable(mb);
         _MenuModList.RefreshAllButtons();
     };
-    System.Action openWorkshop = () =>
+    Action openWorkshop = () =>
     {
         Steamworks.SteamFriends.ActivateGameOverlayToWebPage($"https://steamcommunity.com/sharedfiles/filedetails/?id={_previewMod.previewMod.workshopId}");
     };
-    System.Action ignore = () =>
-    {
-        return;
-    };
+    Action ignore = () => { };
     
     private static InternalOI_Stats _previewMod;
     private static MenuModList _MenuModList;
@@ -195,8 +187,8 @@ public class ModWatcher : BaseUnityPlugin
                 // FirstOrDefault is never null here, since flagged mods always carry at least one
                 // reference.
                 ReferenceInfo maxDangerReferenceInfo = referenceInfos.OrderByDescending(r => r.Danger).FirstOrDefault();
-                btnShowDangerousModInfo.ChangeElement(($"MW_{maxDangerReferenceInfo.Danger}_Danger"));
-                btnShowDangerousModInfo.description = ($"Mod danger: {maxDangerReferenceInfo.Danger}");
+                btnShowDangerousModInfo.ChangeElement($"MW_{maxDangerReferenceInfo.Danger}_Danger");
+                btnShowDangerousModInfo.description = $"Mod danger: {maxDangerReferenceInfo.Danger}";
                 btnShowDangerousModInfo.PosY = self.lblName.PosY;
                 btnShowDangerousModInfo.Show();
             }
@@ -268,8 +260,8 @@ public class ModWatcher : BaseUnityPlugin
             string responseJson = GetApiResponse(Environment.GetEnvironmentVariable("MODWATCHER_API_URL") ?? "https://api.references.example/modwatcher");
             // An empty cache file is created up front so that the offline branch can read it
             // without a missing-file error.
-            if (!File.Exists(GetSavesDir() + (Path.DirectorySeparatorChar + "references.json").ToLowerInvariant())) 
-                File.Create(GetSavesDir() + (Path.DirectorySeparatorChar + "references.json").ToLowerInvariant()).Dispose();
+            if (!File.Exists(GetSavesDir() + Path.DirectorySeparatorChar + "references.json")) 
+                File.Create(GetSavesDir() + Path.DirectorySeparatorChar + "references.json").Dispose();
             if (responseJson != null)
             {
                 Dictionary<string, ReferenceInfo> referenceDictionary = BuildReferenceJson(responseJson);
@@ -279,14 +271,14 @@ public class ModWatcher : BaseUnityPlugin
                 }
                 // The cache is overwritten only after a successful download, so a failed request
                 // keeps the last good list.
-                File.WriteAllText(GetSavesDir() + (Path.DirectorySeparatorChar + "references.json").ToLowerInvariant(), responseJson);
+                File.WriteAllText(GetSavesDir() + Path.DirectorySeparatorChar + "references.json", responseJson);
                 
             }
             else
             {
                 // When offline, the local copy is used; on first run it is empty, and the scan
                 // below is skipped.
-                foreach (KeyValuePair<string, ReferenceInfo> kvp in BuildReferenceJson(File.ReadAllText(GetSavesDir() + (Path.DirectorySeparatorChar + "references.json").ToLowerInvariant()))) 
+                foreach (KeyValuePair<string, ReferenceInfo> kvp in BuildReferenceJson(File.ReadAllText(GetSavesDir() + Path.DirectorySeparatorChar + "references.json"))) 
                     referenceInfos.Add(kvp.Value);
             }
 
@@ -322,8 +314,7 @@ public class ModWatcher : BaseUnityPlugin
                                         {
                                             // firstType comes from modAssembly, so this hashes the
                                             // mod's own DLL.
-                                            string assemblyFile = firstType.Assembly.Location;
-                                            string assemblyHash = CalculateMD5(assemblyFile);
+                                            string assemblyHash = CalculateMD5(firstType.Assembly.Location);
 
                                             foreach (var refInfo in referenceInfos)
                                             {
@@ -337,14 +328,11 @@ public class ModWatcher : BaseUnityPlugin
                                             }
                                         }
                                     }
-                                    AssemblyName[] referencedAssemblies = modAssembly.GetReferencedAssemblies();
-                                    foreach (var refAssemblyName in referencedAssemblies)
+                                    foreach (var refAssemblyName in modAssembly.GetReferencedAssemblies())
                                     {
                                         // A reference that cannot be loaded throws into the catch
                                         // below, which ends processing of the current DLL only.
-                                        Assembly refAssembly = Assembly.Load(refAssemblyName);
-                                        string assemblyFile = refAssembly.Location;
-                                        string assemblyHash = CalculateMD5(assemblyFile);
+                                        string assemblyHash = CalculateMD5(Assembly.Load(refAssemblyName).Location);
                                         foreach (var refInfo in referenceInfos)
                                         {
                                             if (refInfo.Name == refAssemblyName.Name || refInfo.Hash == assemblyHash)
@@ -356,9 +344,9 @@ public class ModWatcher : BaseUnityPlugin
 
                                     // The virus scan only runs where the scanner executable exists
                                     // at its fixed path.
-                                    if (System.IO.File.Exists(WindowsDefenderHelper.DefenderPath))
+                                    if (File.Exists(WindowsDefenderHelper.DefenderPath))
                                     {
-                                        var result = WindowsDefenderHelper.ScanFileOrDirectory(dllPath);
+                                        WindowsDefenderHelper.ScanFileOrDirectory(dllPath);
                                     }
                                     
                                 }
@@ -409,8 +397,7 @@ public class ModWatcher : BaseUnityPlugin
 
             try
             {
-                string response = client.GetStringAsync(url).GetAwaiter().GetResult();
-                return response;
+                return client.GetStringAsync(url).GetAwaiter().GetResult();
             }
             catch (TaskCanceledException)
             {
