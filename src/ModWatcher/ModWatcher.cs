@@ -121,7 +121,7 @@ public class ModWatcher : BaseUnityPlugin
         // The button is only shown for mods present in dangerousMods, so this lookup is expected
         // to find an entry.
         List<ReferenceInfo> referenceInfos = dangerousMods
-            .FirstOrDefault(dangerousMod => dangerousMod.Mod.id == _previewMod.previewMod.id).References;
+            .FirstOrDefault(dangerousMod => dangerousMod.Mod.id == _stats.previewMod.id).References;
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("This mod uses these referenced assemblies that may be potentially malicious:\n");
         // The highest danger is listed first.
@@ -131,7 +131,7 @@ public class ModWatcher : BaseUnityPlugin
             sb.AppendLine($"{reference.Name}({reference.Danger} threat):\n{possibilities}\n");
         }
 
-        if (_previewMod.previewMod.workshopMod)
+        if (_stats.previewMod.workshopMod)
         {
             sb.AppendLine("Turn off or unsubscribe from this mod if you are not sure that it uses these assemblies for good purposes.");
             // Button labels and actions are matched by index, so both arrays must keep the same
@@ -149,17 +149,17 @@ public class ModWatcher : BaseUnityPlugin
     /// </summary>
     Action disableMod = () =>
     {
-        MenuModList.ModButton mb = ConfigContainer.menuTab.modList.GetModButton(_previewMod.previewMod.id);
+        MenuModList.ModButton mb = ConfigContainer.menuTab.modList.GetModButton(_stats.previewMod.id);
         _MenuModList._ToggleMod_SubDisable(mb);
         _MenuModList.RefreshAllButtons();
     };
     Action openWorkshop = () =>
     {
-        Steamworks.SteamFriends.ActivateGameOverlayToWebPage($"https://steamcommunity.com/sharedfiles/filedetails/?id={_previewMod.previewMod.workshopId}");
+        Steamworks.SteamFriends.ActivateGameOverlayToWebPage($"https://steamcommunity.com/sharedfiles/filedetails/?id={_stats.previewMod.workshopId}");
     };
     Action ignore = () => { };
     
-    private static InternalOI_Stats _previewMod;
+    private static InternalOI_Stats _stats;
     private static MenuModList _MenuModList;
 
     private void InternalOI_Stats_InitializeHook(On.Menu.Remix.InternalOI_Stats.orig_Initialize orig, InternalOI_Stats self)
@@ -177,7 +177,7 @@ public class ModWatcher : BaseUnityPlugin
     private void InternalOI_Stats__PreviewModHook(On.Menu.Remix.InternalOI_Stats.orig__PreviewMod orig, InternalOI_Stats self, MenuModList.ModButton button)
     {
         orig.Invoke(self, button);
-        _previewMod = self;
+        _stats = self;
         if (btnShowDangerousModInfo != null)
         {
             if (dangerousMods.Any(dangerousMod => dangerousMod.Mod.id == self.previewMod.id))
