@@ -20,8 +20,7 @@ public class WindowsDefenderHelper
         if (output.Contains("Threat detected"))
         {
             string threatType = ExtractThreatType(output);
-            ModWatcher.ModWatcher.DangerLevel danger = DetermineThreatLevel(threatType);
-            return (false, threatType, danger, output);
+            return (false, threatType, DetermineThreatLevel(threatType), output);
         }
         
         // A scanner that could not start, or that ended with an error, reports no threat but is not clean.
